@@ -35,7 +35,29 @@ namespace NowPlaying.Tests
         public StreamReader Connect()
         {
             var client = new System.Net.Sockets.TcpClient("127.0.0.1", Socket.Port) { ReceiveTimeout = 20000 };
+            System.Threading.Thread.Sleep(200); // lets the socket's accept thread take the client in
             return new StreamReader(client.GetStream());
+        }
+
+        static WebApis.Proxy webApis;
+
+        /// <summary>Sends the web requests through the WebApis stand-in, started once.</summary>
+        public static void UseWebApis()
+        {
+            if (webApis == null)
+            {
+                webApis = new WebApis.Proxy(0);
+                System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy($"http://127.0.0.1:{webApis.Port}");
+            }
+        }
+
+        /// <summary>Sets the windows that the user32 stand-in knows, one "class\ttitle" a line.</summary>
+        public static void Windows(params string[] lines)
+        {
+            string path = Environment.GetEnvironmentVariable("USER32_WINDOWS");
+            if (path == null)
+                Environment.SetEnvironmentVariable("USER32_WINDOWS", path = Path.GetTempFileName());
+            File.WriteAllLines(path, lines);
         }
 
         public void Dispose()
