@@ -27,7 +27,8 @@ namespace NowPlaying
                         return null;
 
                     XmlDocument xml = new XmlDocument();
-                    xml.Load(stream.Result);
+                    using (var response = stream.Result)
+                        xml.Load(response);
 
                     return xml;
                 });
