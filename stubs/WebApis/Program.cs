@@ -154,7 +154,7 @@ namespace WebApis
             var hits = catalogue.Tracks.Where(t =>
             {
                 var own = new HashSet<string>(Word.Matches($"{t.Artist} {t.Name}".ToLowerInvariant()).Cast<Match>().Select(m => m.Value));
-                return words.All(own.Contains);
+                return words.Any() && words.All(own.Contains);
             });
             return new JObject
             {
