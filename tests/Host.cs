@@ -54,11 +54,12 @@ namespace NowPlaying.Tests
         /// <summary>Sets the windows that the user32 stand-in knows, one "class\ttitle" a line.</summary>
         public static void Windows(params string[] lines)
         {
-            string path = Environment.GetEnvironmentVariable("USER32_WINDOWS");
-            if (path == null)
-                Environment.SetEnvironmentVariable("USER32_WINDOWS", path = Path.GetTempFileName());
-            File.WriteAllLines(path, lines);
+            if (windows == null)
+                Environment.SetEnvironmentVariable("USER32_WINDOWS", windows = Path.GetTempFileName());
+            File.WriteAllLines(windows, lines);
         }
+
+        static string windows;
 
         public void Dispose()
         {
