@@ -43,7 +43,7 @@ namespace ExampleHost
                 }
                 string text = line.Substring(eq + 1);
                 object value = setting.PropertyType.IsEnum ? Enum.Parse(setting.PropertyType, text) : text;
-                setting.SetValue(setting.GetMethod.IsStatic ? null : plugin, value);
+                setting.SetValue(plugin, value); // a static setting ignores the target
                 return setting;
             }
 

@@ -36,9 +36,10 @@ namespace LibStreamOverlay
             writer = new StreamWriter(tcp.GetStream(), new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
         }
 
-        public void SendJSON(object value)
+        public void SendJSON(object value) { Send(JsonConvert.SerializeObject(value)); }
+
+        internal void Send(string line)
         {
-            string line = JsonConvert.SerializeObject(value);
             lock (writer) writer.WriteLine(line);
         }
     }
@@ -78,11 +79,12 @@ namespace LibStreamOverlay
 
         public void Broadcast(object value)
         {
-            Console.WriteLine("broadcast: " + JsonConvert.SerializeObject(value));
+            string line = JsonConvert.SerializeObject(value);
+            Console.WriteLine("broadcast: " + line);
             lock (clients)
                 clients.RemoveAll(client =>
                 {
-                    try { client.SendJSON(value); return false; }
+                    try { client.Send(line); return false; }
                     catch (IOException) { return true; }
                 });
         }

@@ -102,7 +102,7 @@ namespace WebApis
         /// <summary>Reads the request line and headers; returns the method and the target.</summary>
         private static string[] ReadHead(Stream stream)
         {
-            var lines = new List<string>();
+            string first = null;
             var line = new StringBuilder();
             int b;
             while ((b = stream.ReadByte()) >= 0)
@@ -112,15 +112,15 @@ namespace WebApis
                     string text = line.ToString().TrimEnd('\r');
                     if (text.Length == 0)
                         break;
-                    lines.Add(text);
+                    first = first ?? text;
                     line.Clear();
                 }
                 else
                     line.Append((char)b);
             }
-            if (lines.Count == 0)
+            if (first == null)
                 throw new IOException("no request");
-            return lines[0].Split(' ');
+            return first.Split(' ');
         }
 
         private void Answer(Stream stream, Uri uri)
