@@ -63,7 +63,7 @@ namespace NowPlaying
                     return song;
 
                 var imageNode = res.SelectSingleNode("/lfm/album/image[@size='medium']");
-                song.ArtworkUri = imageNode.InnerText;
+                song.ArtworkUri = imageNode?.InnerText;
 
                 return song;
             }

@@ -97,6 +97,9 @@ namespace NowPlaying.Tests
                 for (int i = 0; i < 3; i++)
                     Assert.Matches("\"ArtworkUri\":\"https://images.example/lastfm/64s/[a-z-]+.png\"}$", client.ReadLine());
             }
+
+            var unknown = new Song { Title = "A Song", Artist = "Nobody Known", Album = "Unheard" };
+            Assert.Null(Scrobbler.GetScrobbleArtwork("http://ws.audioscrobbler.com/2.0/", "test-key", unknown).Result.ArtworkUri);
         }
 
         [Fact]

@@ -49,6 +49,9 @@ namespace NowPlaying.Tests
             Host.Windows("foobar2000\tfoobar2000 v1.3.8");
             player.Update();
             Assert.Null(player.CurrentlyPlaying);
+
+            player.Find(); // no foobar2000 process runs: the handle found before is gone
+            Assert.False(player.Available);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace NowPlaying.Players
@@ -88,9 +89,9 @@ namespace NowPlaying.Players
                 Socket.Connect(Host, Port);
             }
 
-            using (NetworkStream stream = Socket.GetStream())
-            using (StreamWriter writer = new StreamWriter(stream) { NewLine = "\n", AutoFlush = true })
-            using (StreamReader reader = new StreamReader(stream))
+            NetworkStream stream = Socket.GetStream();
+            using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false), 1024, true) { NewLine = "\n", AutoFlush = true })
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, true, 1024, true))
             {
                 writer.WriteLine($"{command}{(args.Any() ? " " + String.Join(" ", args) : "")}");
 

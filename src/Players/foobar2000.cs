@@ -13,9 +13,14 @@ namespace NowPlaying.Players
         public override void Find()
         {
             // Detect foobar2000 process
-            Process process = Process.GetProcessesByName("foobar2000").FirstOrDefault();
+            Process[] processes = Process.GetProcessesByName("foobar2000");
+            Process process = processes.FirstOrDefault();
             if (process != null)
                 Handle = process.MainWindowHandle;
+            else
+                Handle = IntPtr.Zero;
+            foreach (Process p in processes)
+                p.Dispose();
 
             Available = Handle != IntPtr.Zero;
         }
