@@ -150,7 +150,7 @@ namespace WebApis
         /// <summary>Every track whose artist and name hold all the query's words.</summary>
         private JObject Search(string q)
         {
-            var words = Word.Matches(q).Cast<Match>().Select(m => m.Value.ToLowerInvariant());
+            var words = Word.Matches(q).Cast<Match>().Select(m => m.Value.ToLowerInvariant()).ToList();
             var hits = catalogue.Tracks.Where(t =>
             {
                 var own = new HashSet<string>(Word.Matches($"{t.Artist} {t.Name}".ToLowerInvariant()).Cast<Match>().Select(m => m.Value));
