@@ -47,7 +47,7 @@ namespace NowPlaying.Players
         public bool IsValid { get; private set; } = false;
 
         public event EventHandler OnConnected;
-        public event EventHandler OnDisonnected;
+        public event EventHandler OnDisconnected;
 
         private TcpClient Socket { get; set; }
         private string Host { get; set; }
@@ -96,31 +96,31 @@ namespace NowPlaying.Players
                 writer.WriteLine($"{command}{(args.Any() ? " " + String.Join(" ", args) : "")}");
 
                 List<KeyValuePair<string, string>> data = new List<KeyValuePair<string, string>>();
-                string o = reader.ReadLine();
-                while (o != "OK" && !o.StartsWith("ACK"))
+                string line = reader.ReadLine();
+                while (line != "OK" && !line.StartsWith("ACK"))
                 {
-                    string[] split = o.Split(':');
+                    string[] split = line.Split(':');
                     data.Add(new KeyValuePair<string, string>(split.First(), String.Join(":", split.Skip(1)).Trim()));
 
-                    o = reader.ReadLine();
+                    line = reader.ReadLine();
                 }
 
-                if (o == "OK")
+                if (line == "OK")
                     return new MPDResponse
                     {
                         Command = command,
                         Data = data.ToArray()
                     };
 
-                Match m = ACK_REGEX.Match(o);
+                Match m = ACK_REGEX.Match(line);
                 int errorID = Int32.Parse(m.Groups[1].Value);
-                int comanndID = Int32.Parse(m.Groups[2].Value);
+                int commandID = Int32.Parse(m.Groups[2].Value);
                 string cmd = m.Groups[3].Value;
                 string message = m.Groups[4].Value;
                 return new MPDResponse
                 {
                     ErrorID = errorID,
-                    CommandID = comanndID,
+                    CommandID = commandID,
                     Command = cmd,
                     Message = message,
                     Data = data.ToArray()
