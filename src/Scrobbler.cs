@@ -21,13 +21,13 @@ namespace NowPlaying
             using (WebClient wc = new WebClient())
             {
                 wc.Headers[HttpRequestHeader.Accept] = "application/xml";
-                return await wc.OpenReadTaskAsync($"{baseUri}?method={method}&api_key={apikey}{data}").ContinueWith((stream) =>
+                return await wc.OpenReadTaskAsync($"{baseUri}?method={method}&api_key={apikey}{data}").ContinueWith((task) =>
                 {
-                    if (stream.IsCanceled || stream.IsFaulted)
+                    if (task.IsCanceled || task.IsFaulted)
                         return null;
 
                     XmlDocument xml = new XmlDocument();
-                    using (var response = stream.Result)
+                    using (var response = task.Result)
                         xml.Load(response);
 
                     return xml;
@@ -37,36 +37,33 @@ namespace NowPlaying
 
         public static async Task<Song> GetScrobbleArtwork(string baseUri, string apikey, Song song)
         {
-            using (WebClient wc = new WebClient())
+            string artistName = song.Artist;
+
+            if (CorrectionCache.ContainsKey(song.Artist))
             {
-                string artistName = song.Artist;
-
-                if (CorrectionCache.ContainsKey(song.Artist))
-                {
-                    artistName = CorrectionCache[song.Artist];
-                }
-                else
-                {
-                    XmlDocument correctionRes = await RunScrobbleCommand(baseUri, apikey, "artist.getCorrection", $"artist={HttpUtility.UrlEncode(song.Artist)}");
-
-                    var nameNode = correctionRes?.SelectSingleNode("/lfm/corrections/correction/artist/name");
-                    if (nameNode != null)
-                    {
-                        artistName = nameNode.InnerText;
-                        CorrectionCache[song.Artist] = artistName;
-                    }
-                }
-
-                XmlDocument res = await RunScrobbleCommand(baseUri, apikey, "album.getInfo", $"artist={HttpUtility.UrlEncode(artistName)}&album={HttpUtility.UrlEncode(song.Album)}");
-
-                if (res == null)
-                    return song;
-
-                var imageNode = res.SelectSingleNode("/lfm/album/image[@size='medium']");
-                song.ArtworkUri = imageNode?.InnerText;
-
-                return song;
+                artistName = CorrectionCache[song.Artist];
             }
+            else
+            {
+                XmlDocument correctionRes = await RunScrobbleCommand(baseUri, apikey, "artist.getCorrection", $"artist={HttpUtility.UrlEncode(song.Artist)}");
+
+                var nameNode = correctionRes?.SelectSingleNode("/lfm/corrections/correction/artist/name");
+                if (nameNode != null)
+                {
+                    artistName = nameNode.InnerText;
+                    CorrectionCache[song.Artist] = artistName;
+                }
+            }
+
+            XmlDocument res = await RunScrobbleCommand(baseUri, apikey, "album.getInfo", $"artist={HttpUtility.UrlEncode(artistName)}&album={HttpUtility.UrlEncode(song.Album)}");
+
+            if (res == null)
+                return song;
+
+            var imageNode = res.SelectSingleNode("/lfm/album/image[@size='medium']");
+            song.ArtworkUri = imageNode?.InnerText;
+
+            return song;
         }
     }
 }
