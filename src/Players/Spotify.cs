@@ -49,9 +49,9 @@ namespace NowPlaying.Players
                     // Resets the song info if we're paused (done specifically in case someone is paused and leaves the song playing)
                     if (CurrentlyPlaying != null) CurrentlyPlaying = null;
                 }
-                else downloadJson(title).ContinueWith(song =>
+                else downloadJson(title).ContinueWith(task =>
                 {
-                    var result = song.Result;
+                    var result = task.Result;
                     if (result != CurrentlyPlaying) CurrentlyPlaying = result;
                 });
 
@@ -72,13 +72,13 @@ namespace NowPlaying.Players
                 var song = await wc.OpenReadTaskAsync(
                     String.Format(CultureInfo.InvariantCulture,
                     @"http://ws.spotify.com/search/1/track.json?q={0}", 
-                    System.Web.HttpUtility.UrlEncode(title))).ContinueWith<Song>(a =>
+                    System.Web.HttpUtility.UrlEncode(title))).ContinueWith<Song>(task =>
                 {
                     // A failed or cancelled request yields null, which sends control to the
                     // title-split fallback below.
-                    if (a.IsFaulted || a.IsCanceled) return null;
+                    if (task.IsFaulted || task.IsCanceled) return null;
 
-                    using (var sr = new StreamReader(a.Result))
+                    using (var sr = new StreamReader(task.Result))
                     using (var reader = new JsonTextReader(sr))
                     {
                         var serializer    = new JsonSerializer();
@@ -131,18 +131,17 @@ namespace NowPlaying.Players
                 wc.Headers[HttpRequestHeader.Accept]    = "application/json";
                 wc.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 (Windows NT 6.3; Trident/7.0; rv:11.0) like Gecko";
 
-                var s        = song;
                 var response = await wc.DownloadStringTaskAsync(
                     String.Format(CultureInfo.InvariantCulture,
                         @"https://embed.spotify.com/oembed/?url={0}",
-                        song.ArtworkUri)).ContinueWith<string>(a =>
+                        song.ArtworkUri)).ContinueWith<string>(task =>
                 {
                     // On failure the continuation returns null, so ArtworkUri ends up null.
-                    if (a.IsFaulted ||
-                        a.IsCanceled)
+                    if (task.IsFaulted ||
+                        task.IsCanceled)
                         return null;
 
-                    using (var sr           = new StringReader(a.Result))
+                    using (var sr           = new StringReader(task.Result))
                     using (var reader       = new JsonTextReader(sr))
                     {
                         var serializer = new JsonSerializer();
@@ -150,7 +149,7 @@ namespace NowPlaying.Players
                         return (string)deserialized.thumbnail_url.Value;
                     }
                 });
-                s.ArtworkUri = response;
+                song.ArtworkUri = response;
 
                 return song;
             }
