@@ -33,12 +33,12 @@ namespace NowPlaying
             return Title == other.Title && Artist == other.Artist && Album == other.Album;
         }
 
-        public bool Equals(Song u)
+        public bool Equals(Song other)
         {
-            if (u == null)
+            if (other == null)
                 return false;
 
-            return Title == u.Title && Artist == u.Artist && Album == u.Album;
+            return Title == other.Title && Artist == other.Artist && Album == other.Album;
         }
 
         public override int GetHashCode()
@@ -51,7 +51,7 @@ namespace NowPlaying
     {
         public Song Song { get; private set; }
         public SongEventArgs(Song s) { Song = s; }
-    };
+    }
 
     public class MediaPlayer
     {

@@ -48,7 +48,7 @@ namespace NowPlaying
 
                 default:
                     {
-                        App.Logger.Error($"That player is not fully implemented yet, sorry.");
+                        App.Logger.Error("That player is not fully implemented yet, sorry.");
 
                         NewPlayer = new MediaPlayer();
                     }
@@ -56,7 +56,7 @@ namespace NowPlaying
             }
 
             NewPlayer.Find();
-            if (!(NewPlayer.Available))
+            if (!NewPlayer.Available)
             {
                 App.Logger.Error("Can't find player, check that it's running.");
                 return false;
@@ -97,7 +97,7 @@ namespace NowPlaying
         System.Threading.Thread UpdateThread { get; set; }
         public void Start()
         {
-            if (CurrentPlayer == null || !(CurrentPlayer.Available))
+            if (CurrentPlayer == null || !CurrentPlayer.Available)
             {
                 App.Logger.Fatal("Can't find current player!");
                 return;

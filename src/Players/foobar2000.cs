@@ -30,7 +30,7 @@ namespace NowPlaying.Players
         {
             // Get title from application window title heading
             StringBuilder sb = new StringBuilder(256);
-            NowPlaying.UnsafeMethods.GetWindowText(Handle, sb, sb.Capacity);
+            UnsafeMethods.GetWindowText(Handle, sb, sb.Capacity);
 
             string title = sb.ToString();
             if (title != LastTitle)
